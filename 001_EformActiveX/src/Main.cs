@@ -790,7 +790,7 @@ namespace EformActiveX
         [ComVisibleAttribute(true)]
         public void CreateStrokeString()
         {
-            if (GetPictureBox().Image == null)
+            if (GetPictureBox().Image != null)
             {
                 StrokeString = this.SaveImage();
             };
