@@ -42,21 +42,13 @@ namespace Tests
             }
         }
 
-        private static Main SignedWithMouse()
+        // A signature drawn on what Init sited: the pad's control with a pad, else the mouse picture box.
+        private static Main Signed()
         {
             Main main = new Main();
             main.Init();
             main.EnableTablet();
-            Drag(main.GetPictureBox(), 20, 30, 200, 90);
-            return main;
-        }
-
-        private static Main SignedOnPad()
-        {
-            Main main = new Main();
-            main.Init();
-            main.EnableTablet();
-            Drag(main.GetTopazSigPlusControl(), 20, 30, 200, 90);
+            Drag(main.Controls[0], 20, 30, 200, 90);
             return main;
         }
 
@@ -110,13 +102,13 @@ namespace Tests
             List<string> raised = new List<string>();
             With("SIGPLUS_TABLET", () =>
             {
-                Main main = SignedOnPad();
+                Main main = Signed();
                 Assert.Null(main.GetPictureBox());
                 Assert.Contains(main.GetTopazSigPlusControl(), main.Controls.Cast<Control>());
                 main.OnMouseClick += raised.Add;
                 Raise(main.GetTopazSigPlusControl(), "OnMouseDown", 5, 5);
             });
-            Main mouse = SignedWithMouse();
+            Main mouse = Signed();
             mouse.OnMouseClick += raised.Add;
             Raise(mouse.GetPictureBox(), "OnMouseClick", 7, 9);
             Assert.Equal(new[] { "SigPlus Tablet Pen Down", "Mouse Clicked: {X=7,Y=9}" }, raised);
@@ -129,7 +121,7 @@ namespace Tests
             main.Init();
             Assert.Equal("", main.SaveImage());
 
-            main = SignedWithMouse();
+            main = Signed();
             Assert.Equal(new Size(240, 128), DecodeSaved(main.SaveImage()).Size);
             Assert.Equal(new Size(120, 64), DecodeSaved(main.SaveImageWithSize(120, 100)).Size);
             Assert.Equal(new Size(60, 32), DecodeSaved(main.SaveImageWithSize(100, 32)).Size);
@@ -145,7 +137,7 @@ namespace Tests
                 main.EnableTablet();
                 Assert.Equal("", main.SaveImage());
 
-                main = SignedOnPad();
+                main = Signed();
                 Bitmap image = (Bitmap)DecodeSaved(main.SaveImage());
                 Assert.Equal(new Size(240, 128), image.Size);
                 Assert.True(image.GetPixel(110, 60).GetBrightness() < 0.5f);
@@ -156,11 +148,11 @@ namespace Tests
         public void SaveImageToFileAndExportWriteTheSignature()
         {
             string mouseFile = Path.GetTempFileName(), padFile = Path.GetTempFileName(), sigFile = Path.GetTempFileName();
-            SignedWithMouse().SaveImageToFile(mouseFile);
+            Signed().SaveImageToFile(mouseFile);
             Assert.Equal(new Size(240, 128), Jpeg(File.ReadAllBytes(mouseFile)).Size);
             With("SIGPLUS_TABLET", () =>
             {
-                Main main = SignedOnPad();
+                Main main = Signed();
                 main.SaveImageToFile(padFile);
                 Assert.Equal(new Size(240, 128), Jpeg(File.ReadAllBytes(padFile)).Size);
 
@@ -178,7 +170,7 @@ namespace Tests
             main.SetImageXSize(120);
             main.SetImageYSize(100);
             main.SetImageXLocation(5);
-            main.LoadBase64Image(SignedWithMouse().SaveImage());
+            main.LoadBase64Image(Signed().SaveImage());
             Assert.Contains(main.GetPictureBox(), main.Controls.Cast<Control>());
             Assert.Equal(new Size(120, 64), main.GetPictureBox().Image.Size);
             Assert.Equal(new Point(5, 0), main.GetPictureBox().Location);
@@ -204,7 +196,7 @@ namespace Tests
         [Fact]
         public void ResetClearsAndStrokeStringKeepsSignature()
         {
-            Main main = SignedWithMouse();
+            Main main = Signed();
             main.CreateStrokeString();
             Assert.StartsWith("Base64Signature:", main.GetStrokeString());
             Assert.Equal(main.SaveImage(), main.GetStrokeString());
