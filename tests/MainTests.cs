@@ -161,6 +161,10 @@ namespace Tests
                 main.ExportSigPlusSignatureToFile(sigFile);
             });
             Assert.Equal(new[] { "EncryptionMode=1", "CompressionMode=2", "20,30 200,90" }, File.ReadAllLines(sigFile));
+            foreach (string file in new[] { mouseFile, padFile, sigFile })
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
