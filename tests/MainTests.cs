@@ -141,6 +141,7 @@ namespace Tests
                 Bitmap image = (Bitmap)DecodeSaved(main.SaveImage());
                 Assert.Equal(new Size(240, 128), image.Size);
                 Assert.True(image.GetPixel(110, 60).GetBrightness() < 0.5f);
+                Assert.Equal(new Size(120, 64), DecodeSaved(main.SaveImageWithSize(120, 100)).Size);
             });
         }
 
@@ -148,8 +149,11 @@ namespace Tests
         public void SaveImageToFileAndExportWriteTheSignature()
         {
             string mouseFile = Path.GetTempFileName(), padFile = Path.GetTempFileName(), sigFile = Path.GetTempFileName();
+            string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "signature.jpg");
             Signed().SaveImageToFile(mouseFile);
+            Signed().SaveImageToFile(outside);
             Assert.Equal(new Size(240, 128), Jpeg(File.ReadAllBytes(mouseFile)).Size);
+            Assert.False(File.Exists(outside));
             With("SIGPLUS_TABLET", () =>
             {
                 Main main = Signed();
@@ -207,6 +211,13 @@ namespace Tests
 
             main.Reset();
             Assert.Equal("", main.SaveImage());
+
+            With("SIGPLUS_TABLET", () =>
+            {
+                main = Signed();
+                main.CreateStrokeString();
+                Assert.Equal(main.SaveImage(), main.GetStrokeString());
+            });
         }
     }
 }

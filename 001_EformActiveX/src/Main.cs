@@ -602,8 +602,8 @@ namespace EformActiveX
 
                     if (e.Button == MouseButtons.Left)
                     {
-                        Pen p = new Pen(Color.Black, GetPenWidth());
-                        g.DrawLine(p, _Previous.Value, e.Location);
+                        using (Pen p = new Pen(Color.Black, GetPenWidth()))
+                            g.DrawLine(p, _Previous.Value, e.Location);
                     }
                 }
 
@@ -790,7 +790,7 @@ namespace EformActiveX
         [ComVisibleAttribute(true)]
         public void CreateStrokeString()
         {
-            if (GetPictureBox().Image != null)
+            if (usingSigPlusTablet || GetPictureBox().Image != null)
             {
                 StrokeString = this.SaveImage();
             };
@@ -906,22 +906,26 @@ namespace EformActiveX
                 MemoryStream ms = new MemoryStream();
 
                 //set the background to white
-                GetPictureBox().BackColor = Color.White;
+                if (!usingSigPlusTablet)
+                {
+                    GetPictureBox().BackColor = Color.White;
+                }
 
-                Image newImg = ResizeImage(GetPictureBox().Image, width, height);
-
+                //the pad's signature when a pad is in use
+                using (Image newImg = ResizeImage(usingSigPlusTablet ? GetSigPlusImage() : GetPictureBox().Image, width, height))
                 // Need to bring up to a bitmap to manipulate
-                Bitmap bmp1 = new Bitmap(newImg);
+                using (Bitmap transparentBmp = new Bitmap(newImg))
                 // Convert background to specified color
-                bmp1 = Transparent2Color(bmp1, Color.White);
+                using (Bitmap bmp1 = Transparent2Color(transparentBmp, Color.White))
+                {
+                    var encoder = GetEncoder(ImageFormat.Jpeg);
 
-                var encoder = GetEncoder(ImageFormat.Jpeg);
-
-                System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;
-                EncoderParameters myEncoderParameters = new EncoderParameters(1);
-                EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, 20L);
-                myEncoderParameters.Param[0] = myEncoderParameter;
-                bmp1.Save(ms, encoder, myEncoderParameters);
+                    System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;
+                    EncoderParameters myEncoderParameters = new EncoderParameters(1);
+                    EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, 20L);
+                    myEncoderParameters.Param[0] = myEncoderParameter;
+                    bmp1.Save(ms, encoder, myEncoderParameters);
+                }
                 ms.Position = 0;
                 string base64String = Convert.ToBase64String(ms.ToArray());
                 encodedImageString = constBase64Signature + base64String;
@@ -934,11 +938,24 @@ namespace EformActiveX
 
         }
 
+        //a file that script names stays inside the folder of the DLL's setting SignatureFolder, else the user's temp folder
+        private string InSignatureFolder(string filename)
+        {
+            string folder = Path.GetFullPath(dllConfig.AppSettings.Settings["SignatureFolder"]?.Value ?? Path.GetTempPath());
+            folder = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(folder, filename));
+            if (!path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException(filename + " is not inside " + folder);
+            }
+            return path;
+        }
+
         private void SaveMouseSignatureToFile(string filename)
         {
             try
             {
-                GetPictureBox().Image.Save(filename, System.Drawing.Imaging.ImageFormat.Jpeg);
+                GetPictureBox().Image.Save(InSignatureFolder(filename), System.Drawing.Imaging.ImageFormat.Jpeg);
             }
             catch (Exception e)
             {
@@ -1008,7 +1025,7 @@ namespace EformActiveX
         {
             try
             {
-                GetSigPlusImage().Save(filename, ImageFormat.Jpeg);
+                GetSigPlusImage().Save(InSignatureFolder(filename), ImageFormat.Jpeg);
             }
             catch (Exception e)
             {
@@ -1024,7 +1041,7 @@ namespace EformActiveX
                 GetTopazSigPlusControl().SetTabletState(DISABLETABLET); //turn off the signal on the tablet so that it does not effect the sigcapture hash
                 GetTopazSigPlusControl().SetEncryptionMode(this.GetEncryptionMode());
                 GetTopazSigPlusControl().SetSigCompressionMode(this.GetCompressionMode());
-                GetTopazSigPlusControl().ExportSigFile(filename);
+                GetTopazSigPlusControl().ExportSigFile(InSignatureFolder(filename));
             }
             catch (Exception e)
             {
