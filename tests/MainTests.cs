@@ -149,11 +149,17 @@ namespace Tests
         public void SaveImageToFileAndExportWriteTheSignature()
         {
             string mouseFile = Path.GetTempFileName(), padFile = Path.GetTempFileName(), sigFile = Path.GetTempFileName();
-            string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "signature.jpg");
+            // With the setting SignatureFolder, a file outside that folder is not written.
+            string config = typeof(Main).Assembly.Location + ".config";
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"SignatureFolder\" value=\""
+                + Path.Combine(Path.GetTempPath(), "signatures") + "\" /></appSettings></configuration>");
+            Main confined = Signed();
+            File.Delete(config);
+            confined.SaveImageToFile(mouseFile);
+            Assert.Equal(0, new FileInfo(mouseFile).Length);
+
             Signed().SaveImageToFile(mouseFile);
-            Signed().SaveImageToFile(outside);
             Assert.Equal(new Size(240, 128), Jpeg(File.ReadAllBytes(mouseFile)).Size);
-            Assert.False(File.Exists(outside));
             With("SIGPLUS_TABLET", () =>
             {
                 Main main = Signed();
