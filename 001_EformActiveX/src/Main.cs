@@ -35,7 +35,7 @@ namespace EformActiveX
         [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern int GetSystemMetrics(int nIndex);
 
-        public delegate void OnMouseClickHandler(string index);
+        public delegate void OnMouseClickHandler(string data);
         public event OnMouseClickHandler OnMouseClick;
 
         //Local Image and picturebox properties
@@ -112,7 +112,7 @@ namespace EformActiveX
             compressionMode = DEFAULTCOMPRESSIONMODE;
             encryptionMode = DEFAULTENCRYPTIONMODE;
 
-            OnMouseClick = new OnMouseClickHandler(Main_nMouseClick);
+            OnMouseClick = new OnMouseClickHandler(Main_OnMouseClick);
         }
 
         [ComVisibleAttribute(true)]
@@ -142,7 +142,7 @@ namespace EformActiveX
             }
         }
 
-        private void Main_nMouseClick(string index)
+        private void Main_OnMouseClick(string data)
         {
 
         }
