@@ -876,7 +876,7 @@ namespace EformActiveX
         [ComVisibleAttribute(true)]
         public string SaveImageWithSize(int width, int height)
         {
-            return SaveMouseSignatureWithSize(width, height);
+            return SaveSignatureWithSize(width, height);
         }
 
         [ComVisibleAttribute(true)]
@@ -894,10 +894,10 @@ namespace EformActiveX
 
         private string SaveMouseSignature()
         {
-            return SaveMouseSignatureWithSize(GetPictureBox().Width, GetPictureBox().Height);
+            return SaveSignatureWithSize(GetPictureBox().Width, GetPictureBox().Height);
         }
 
-        private string SaveMouseSignatureWithSize(int width, int height)
+        private string SaveSignatureWithSize(int width, int height)
         {
 
             string encodedImageString = "";
