@@ -686,8 +686,7 @@ namespace EformActiveX
                         buf[1] == colorG &&
                         buf[2] == colorB)
                     {
-                        transparentIndex = (byte)(256 
-                            - colorEntries);
+                        transparentIndex = (byte)(256 - colorEntries);
                     }
                     outStream.Write(buf, 0, 3); // write the GIF color entry
                     colorEntries--;
@@ -793,7 +792,7 @@ namespace EformActiveX
             if (usingSigPlusTablet || GetPictureBox().Image != null)
             {
                 StrokeString = this.SaveImage();
-            };
+            }
         }
 
         [ComVisibleAttribute(true)]
@@ -842,7 +841,7 @@ namespace EformActiveX
                 img = ResizeImage(img, this.GetImageXSize(), this.GetImageYSize());
 
                 //only change the x/y location of the picture box when the imag is not native (0,0)
-                if (GetImageXLocation() != 0 || GetImageYLocation() != 0)
+                if (GetImageXLocation() != DEFAULTXLOCATION || GetImageYLocation() != DEFAULTYLOCATION)
                 {
                     GetPictureBox().Location = new Point(GetImageXLocation(), GetImageYLocation());
                 }
